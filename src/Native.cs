@@ -22,7 +22,6 @@ namespace ProjectorCast
         public const int DWMWA_CLOAKED = 14;
 
         public const int DWM_TNP_RECTDESTINATION = 0x1;
-        public const int DWM_TNP_OPACITY = 0x4;
         public const int DWM_TNP_VISIBLE = 0x8;
         public const int DWM_TNP_SOURCECLIENTAREAONLY = 0x10;
 
