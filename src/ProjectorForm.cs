@@ -123,7 +123,7 @@ namespace ProjectorCast
         int fps, frames;
         DateTime countSince = DateTime.Now;
         public bool ShowCursor;
-        public double ActualFps;
+        public double ActualFps { get; private set; }
 
         public ScreenProjector(MonitorInfo target, Rectangle sourceBounds, string sourceName, bool keepAspect, bool showCursor, int fps)
             : base(target, sourceName, keepAspect)

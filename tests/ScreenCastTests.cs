@@ -15,6 +15,8 @@ namespace ProjectorCast.Tests
         {
             form.Show();
             Ui.Get<TabControl>(form, "tabs").SelectedIndex = 1;
+            // A frame takes Mono about 0.1 s to copy: a slower rate leaves the test's message loop room to return.
+            Ui.Get<NumericUpDown>(form, "numFps").Value = 5;
             Ui.Wait(delegate { return false; }, 300);
         }
 
@@ -61,10 +63,17 @@ namespace ProjectorCast.Tests
         [Fact]
         public void CastsWindowUntilTheSourceCloses()
         {
+            Ui.Get<RadioButton>(form, "rbDesktop").Checked = true;
+            Click("btnStart");
+            ProjectorForm screen = Assert.IsType<ScreenProjector>(Projector);
+
+            // Switch source while casting: the window's cast takes the display's place.
+            Ui.Get<RadioButton>(form, "rbWindow").Checked = true;
             StartWindowSource("castwin");
             Select(delegate(ListViewItem i) { return i.Text == "castwin"; });
             Click("btnStart");
             Assert.IsType<WindowProjector>(Projector);
+            Assert.True(screen.IsDisposed);
             Assert.Equal(Screen.AllScreens[1].Bounds, Projector.Bounds);
             Assert.Equal("● Casting: castwin  →  Display 2", Status);
 
@@ -80,15 +89,23 @@ namespace ProjectorCast.Tests
         public void CastsDisplayWithLiveOptionsAndStops()
         {
             Ui.Get<RadioButton>(form, "rbDesktop").Checked = true;
+            ComboBox target = Ui.Get<ComboBox>(form, "cmbTarget");
+            target.SelectedIndex = 0;  // the primary display: a warning, and Cancel casts nothing
+            Select(delegate(ListViewItem i) { return !((MonitorInfo)i.Tag).IsPrimary; });
+            Ui.Answer(DialogResult.Cancel);
+            Click("btnStart");
+            Assert.Null(Projector);
+
+            target.SelectedIndex = 1;
             Select(delegate(ListViewItem i) { return ((MonitorInfo)i.Tag).IsPrimary; });
             Click("btnStart");
             ScreenProjector p = Assert.IsType<ScreenProjector>(Projector);
             Assert.True(Ui.Wait(delegate { return Status.EndsWith(" fps"); }, 4000));
 
-            Ui.Get<NumericUpDown>(form, "numFps").Value = 12;
+            Ui.Get<NumericUpDown>(form, "numFps").Value = 6;
             Ui.Get<CheckBox>(form, "chkCursor").Checked = false;
             Ui.Get<CheckBox>(form, "chkAspect").Checked = false;
-            Assert.Equal(12, p.Fps);
+            Assert.Equal(6, p.Fps);
             Assert.False(p.ShowCursor);
             Assert.False(p.KeepAspect);
 
