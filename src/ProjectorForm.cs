@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
 
@@ -159,7 +160,8 @@ namespace ProjectorCast
         {
             using (Graphics g = Graphics.FromImage(frame))
             {
-                g.CopyFromScreen(sourceBounds.Location, Point.Empty, sourceBounds.Size);
+                try { g.CopyFromScreen(sourceBounds.Location, Point.Empty, sourceBounds.Size); }
+                catch (Win32Exception) { return; }     // 锁屏或安全桌面时截不到屏：保留上一帧，解锁后接着截
                 Point p = Cursor.Position;
                 if (ShowCursor && sourceBounds.Contains(p))
                 {
