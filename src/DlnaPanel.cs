@@ -566,14 +566,14 @@ namespace ProjectorCast {
 
             DialogResult ask = MessageBox.Show(FindForm(),
                 L.T("投影仪需要通过局域网读取本机的视频文件。\n\n首次使用需要在 Windows 防火墙中放行端口 ", "The projector needs to read video files from this PC over the local network.\n\nThe first time, Windows Firewall needs to allow ports ")
-                + 18650 + "-" + 18659
+                + MediaServer.FirstPort + "-" + MediaServer.LastPort
                 + L.T("（仅 TCP 入站），接下来会弹出一次管理员确认。\n\n现在添加吗？", " (inbound TCP only). You will see one administrator prompt.\n\nAdd the rule now?"),
                 L.T("防火墙设置", "Firewall"), MessageBoxButtons.YesNo, MessageBoxIcon.Information);
             if (ask != DialogResult.Yes) return;
             try {
                 ProcessStartInfo psi = new ProcessStartInfo("netsh",
                     "advfirewall firewall add rule name=\"" + FirewallRuleName
-                    + "\" dir=in action=allow protocol=TCP localport=" + 18650 + "-" + 18659 + " profile=any");
+                    + "\" dir=in action=allow protocol=TCP localport=" + MediaServer.FirstPort + "-" + MediaServer.LastPort + " profile=any");
                 psi.UseShellExecute = true; psi.Verb = "runas"; psi.WindowStyle = ProcessWindowStyle.Hidden;
                 using (Process p = Process.Start(psi)) p.WaitForExit(30000);
             } catch (Win32Exception) {
