@@ -100,9 +100,8 @@ namespace ProjectorCast
                  Anchor = AnchorStyles.Top | AnchorStyles.Right };
             btnExtend = new Button { Text = L.T("设为扩展模式", "Extend mode"), Location = new Point(16, 64), Size = new Size(120, 30) };
             btnWireless = new Button { Text = L.T("连接无线投影…", "Connect wireless…"), Location = new Point(144, 64), Size = new Size(124, 30) };
-            int displayBtnWidth = L.P(90, 124);
             btnDisplaySettings = new Button { Text = L.T("显示设置", "Display settings"), Location = new Point(276, 64),
-                Size = new Size(displayBtnWidth, 30) };
+                Size = new Size(L.P(90, 124), 30) };
             gbDst.Controls.AddRange(new Control[] { cmbTarget, btnIdentify, btnExtend, btnWireless, btnDisplaySettings });
 
             // ③ Options
